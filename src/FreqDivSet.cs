@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 namespace VG7050EAN_ECN_RegWriter
 {
-    class FracSolver
+    public class FracSolver
     {
         public Freq OutFreq;
         public Freq RefFreq;
