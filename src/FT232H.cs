@@ -158,7 +158,7 @@ namespace LibMPSSE_SS
         {
             UInt32 numDevs = 0;
             FTDI.FT_STATUS ftStatus = FTDI.FT_STATUS.FT_OK;
-            ftdi_device = new FTDI();
+            if (!ftdi_device.IsOpen) ftdi_device = new FTDI();
 
             ftStatus = ftdi_device.GetNumberOfDevices(ref numDevs);
             if (ftStatus != FTDI.FT_STATUS.FT_OK)

@@ -35,6 +35,13 @@ namespace VG7050EAN_ECN_RegWriter.Tests
             Assert.True(i2c.IsOpen);
             Assert.True(i2c.GetSerialNumber(out serial));
             Assert.Equal("FT000002", serial);
+
+            //a second open keeps the open device, says so and sets nothing up again
+            FTDI.FT_STATUS status = FTDI.FT_STATUS.FT_DEVICE_NOT_FOUND;
+            Wire();
+            Assert.Equal(1, CloseBoxes(() => status = i2c.OpenChannel("FT000002")));
+            Assert.Equal(FTDI.FT_STATUS.FT_OK, status);
+            Assert.Equal("", Wire());
             i2c.Close();
             Assert.False(i2c.IsOpen);
         }
