@@ -107,14 +107,14 @@ namespace LibMPSSE_SS
             //---------- send TPass
             for (int i = 0; i < _start_stop_loop_num; i++)
             {
-                OutputBuffer[NumBytesToWrite++] = 0x80;
+                OutputBuffer[NumBytesToWrite++] = SET_DATA_BITS_LOW_BYTE;
                 OutputBuffer[NumBytesToWrite++] = 0x00;
                 OutputBuffer[NumBytesToWrite++] = 0x03;
             }
 
             for (int i = 0; i < _start_stop_loop_num; i++)
             {
-                OutputBuffer[NumBytesToWrite++] = 0x80;
+                OutputBuffer[NumBytesToWrite++] = SET_DATA_BITS_LOW_BYTE;
                 OutputBuffer[NumBytesToWrite++] = 0x01;
                 OutputBuffer[NumBytesToWrite++] = 0x03;
             }
@@ -145,7 +145,7 @@ namespace LibMPSSE_SS
             //---------- send TLG_out and go to regular mode
             for (int i = 0; i < _start_stop_loop_num; i++)
             {
-                OutputBuffer[NumBytesToWrite++] = 0x80;
+                OutputBuffer[NumBytesToWrite++] = SET_DATA_BITS_LOW_BYTE;
                 OutputBuffer[NumBytesToWrite++] = 0x00;
                 OutputBuffer[NumBytesToWrite++] = 0x03;
             }
