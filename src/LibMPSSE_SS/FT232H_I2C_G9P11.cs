@@ -67,8 +67,8 @@ namespace LibMPSSE_SS
             //---------- convert x and y
             if (raw_addr)
             {
-                instruction.Add((byte)(AY & 0xff));
-                instruction.Add((byte)(AX & 0xff));
+                instruction.Add(AY);
+                instruction.Add(AX);
             }
             else
             {
@@ -136,7 +136,6 @@ namespace LibMPSSE_SS
 
         public bool Meas_ICELL_Measure2()
         {
-            List<Byte> instruction = new List<byte>();
             FTDI.FT_STATUS ft_status = FTDI.FT_STATUS.FT_OK;
 
             //---------- Preparation
